@@ -116,11 +116,13 @@ namespace AlgoMSPM0C
         /// <param name="slice">The slice to be written.</param>
         public void EndWrite(IMultiSlice slice)
         {
-            // Waits for the block started in BeginWrite, using the same offset and length.
-            // BeginWrite and EndWrite must be paired.
+            // Waits for the block started in BeginWrite, using the same offset and length, then
+            // moves the offset past it for the next multi-slice. BeginWrite and EndWrite must be
+            // paired.
             AlgoPhy.MbApiResponse response = this._parms.AlgoSwdDesignStm32F.SWD_WaitBlockDma(this._startOffset, (uint)(slice.Length));
             if (response.Fail)
                 throw new ViperException(ErrorCodes.SingleRegionApiFailure, response.ResponseString);
+            this._startOffset += (uint)(slice.Length);
        }
 
         /// <summary>

@@ -43,11 +43,14 @@ namespace AlgoMSPM0C
                 {
                     throw new ViperException(AlgoFoundation.ErrorCodes.KernelRomError, "A FLASH SECTOR CMD error...");
                 }
-                // The address is only updated below StartSectorFlash1; for higher sectors it keeps
-                // the last value, so those commands repeat the same address.
                 if (uiSectorNum < _params.StartSectorFlash1)
                 {
                     // Sectors are 1 KiB apart: sector 3 goes to 3 * 0x400 = 0xC00.
+                    address = (uint)(uiSectorNum * 0x400);
+                }
+                else
+                {
+                    // Flash1's sectors, from StartSectorFlash1 on, follow at the same 1 KiB pitch.
                     address = (uint)(uiSectorNum * 0x400);
                 }
                 _params.AlgoSwdDesignStm32F.SWD_WriteMemSet(Stm32FRegisters.CMDADDR_ADDR, (UInt32)address);

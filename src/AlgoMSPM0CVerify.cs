@@ -46,7 +46,7 @@ namespace AlgoMSPM0C
 
         public void BeginWrite(IMultiSlice slice)
         {
-            // _startOffset comes from BeginRange and stays fixed for every slice in the range, so
+            // _startOffset comes from BeginRange and is moved past each multi-slice by EndWrite, so
             // BeginRange must run first.
             MbApiResponse result = _params.AlgoSwdDesignStm32F.SWD_StartVerifyBlockDma(_startOffset, (uint)slice.Length);
             if (result.Fail)
@@ -60,6 +60,7 @@ namespace AlgoMSPM0C
             MbApiResponse result = _params.AlgoSwdDesignStm32F.SWD_WaitBlockDma(_startOffset, (uint)slice.Length);
             if (result.Fail)
                 throw new ViperException(ErrorCodes.VerificationError, result.ResponseString);
+            _startOffset += (uint)slice.Length;
         }
 
         public void BeginRange(IMemoryRegion region, long startSliceIndex)

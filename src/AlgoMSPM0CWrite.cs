@@ -67,6 +67,7 @@ namespace AlgoMSPM0C
             MbApiResponse result = _params.AlgoSwdDesignStm32F.SWD_WaitBlockDma(_startOffset, (uint)slice.Length);
             if (result.Fail)
                 throw new ViperException(ErrorCodes.ProgrammingError, result.ResponseString);
+            _startOffset += (uint)slice.Length;
         }        
 
         public void BeginRange(IMemoryRegion region, long startSliceIndex)

@@ -6,6 +6,7 @@ using AlgoFoundation;
 using AlgoMSPM0C;
 using AlgoPhy;
 using DataIO.Viper.DriverBase.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 using Xunit;
 
@@ -87,6 +88,57 @@ namespace AlgoMSPM0C.Tests
             }
         }
 
+        /// <summary>
+        /// Hands a step main flash as one range of two 4 KiB multi-slices, as a host may.
+        /// </summary>
+        private static void ConsumeInTwoMultiSlices(AlgoMSPM0C driver, IConsumeDataV3 step, byte[] data)
+        {
+            driver.FpgaApiMb3V03.LoadRegionData(0, data);
+            step.BeginRange(driver.MemoryRegions[0], 0);
+            foreach (int first in new[] { 0, 8 })
+            {
+                var slice = new MultiSlice { NumberOfSlices = 8, SliceOffset = first, Data = data.Skip(first * 0x200).Take(0x1000).ToArray() };
+                step.BeginWrite(slice);
+                step.EndWrite(slice);
+            }
+            step.EndRange(new int[16]);
+        }
+
+        [Fact]
+        public void ProgramBlankCheckAndVerifyReachEveryMultiSliceOfARange()
+        {
+            var chip = new SimulatedChip();
+            var driver = NewDriver(chip);
+            driver.PowerUp.Run();
+            driver.PreRegionOperations[0].Run();
+            MemoryRegionV4 flash0 = driver.MemoryRegions[0];
+            byte[] data = Enumerable.Range(0, 8192).Select(i => i < 4096 ? (byte)0xFF : (byte)(i * 7)).ToArray();
+
+            ConsumeInTwoMultiSlices(driver, flash0.Operations.OfType<AlgoMSPM0CWrite>().Single(), data);
+            Assert.Equal(data, chip.Save().Take(8192));
+            var blank = Assert.Throws<ViperException>(() => ConsumeInTwoMultiSlices(driver, flash0.BlankCheckOperation[0], Enumerable.Repeat((byte)0xFF, 8192).ToArray()));
+            Assert.Contains("0x00001000", blank.Message);
+            data[6000] ^= 1;
+            Assert.Throws<ViperException>(() => ConsumeInTwoMultiSlices(driver, flash0.Operations.OfType<AlgoMSPM0CVerify>().Single(), data));
+        }
+
+        [Fact]
+        public void EraseReachesTheSectorsFromStartSectorFlash1On()
+        {
+            var chip = new SimulatedChip();
+            for (uint address = 0; address < 0x2000; address++)
+            {
+                chip.Program(address, 0);
+            }
+            var driver = new AlgoMSPM0C { FpgaApi = new VhdlMB3_V03Api(chip), DutId = 1, StartSectorFlash1 = 4 };
+            driver.Init();
+            driver.PowerUp.Run();
+            driver.PreRegionOperations[0].Run();
+
+            driver.EraseOperation.Run();
+            Assert.Equal(Enumerable.Repeat((byte)0xFF, 0x2000), chip.Save().Take(0x2000));
+        }
+
         [Fact]
         public void IdCheckRejectsAnotherCpuId()
         {
@@ -95,6 +147,17 @@ namespace AlgoMSPM0C.Tests
 
             var error = Assert.Throws<ViperException>(() => driver.PreRegionOperations[0].Run());
             Assert.Contains("Device ID error", error.Message);
+        }
+
+        private sealed class MultiSlice : IMultiSlice
+        {
+            public long Length => Data.Length;
+
+            public long NumberOfSlices { get; set; }
+
+            public long SliceOffset { get; set; }
+
+            public byte[] Data { get; set; }
         }
     }
 }
