@@ -227,7 +227,7 @@ namespace AlgoMSPM0C
             // Flash0 is added to MemoryRegions first, so it is region 0. ConstructOperationQueue
             // addresses main flash by that index.
             Flash0 = new MemoryRegionV4("Flash0", NumUserPages, PageSize, 0,
-                0xff, PageSize, false, (long)MSPM0CParameters.FlashStartAddress, flashMemoryRegionParams0);
+                0xff, PageSize, false, MSPM0CParameters.FlashStartAddress, flashMemoryRegionParams0);
             MemoryRegions.Add(Flash0);
             // Only main flash gets a blank check. The queue's blank check step also names region 0
             // only.
@@ -243,7 +243,7 @@ namespace AlgoMSPM0C
             // Configuration flash is a single 0x200-byte page at 0x41C00000 and is region 1.
             // Writing it can lock the device permanently, as the footnote warns.
             Flash1 = new MemoryRegionV4("Flash1", 0x1, 0x200, 0,
-                0xff, 0x200, false, (long)0x41C00000, flashMemoryRegionParams1);
+                0xff, 0x200, false, 0x41C00000, flashMemoryRegionParams1);
             MemoryRegions.Add(Flash1);
             Flash1.Operations.Add(new AlgoMSPM0CWrite(FpgaApiMb3V03, MSPM0CParameters, 0x200));
             Flash1.Operations.Add(new AlgoMSPM0CRead(FpgaApiMb3V03, MSPM0CParameters, 0x200, 0x41C00000));

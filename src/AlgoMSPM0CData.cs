@@ -92,14 +92,14 @@ namespace AlgoMSPM0C
             Logger.Info("ApSelectInitVal in setAP(2) is {0:X8}", _params.ApSelectInitVal);
             // OR-ing 0xF0 selects the register bank that holds the AP IDR; the bank is switched
             // back to 0 once the ID has been read.
-            _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_DP_SELECT_WR, (uint)(_params.ApSelectInitVal | 0xF0));
+            _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_DP_SELECT_WR, _params.ApSelectInitVal | 0xF0);
             _params.AlgoSwdDesignStm32F.SWD_Read32(SwdCommand.SWD_AP_IDR_RD, ref StatusValue, false);
             Thread.Sleep(10);
             // The AP read is posted, so its result only arrives through RDBUFF; this status, not
             // the first read, decides success.
             var res0 = _params.AlgoSwdDesignStm32F.SWD_Read32(SwdCommand.SWD_DP_RDBUFF_RD, ref StatusValue, false);
             Thread.Sleep(10);
-            _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_DP_SELECT_WR, (uint)(_params.ApSelectInitVal | 0x0000));
+            _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_DP_SELECT_WR, _params.ApSelectInitVal | 0x0000);
             if (res0)
             {
                 Logger.Error(" SWD init error1 in Factory_Reset: Expected 0x{0:X8} ", StatusValue);
@@ -107,7 +107,7 @@ namespace AlgoMSPM0C
             }
             this.setAP(4);
             Logger.Info("ApSelectInitVal in setAP(4) is {0:X8}", _params.ApSelectInitVal);
-            _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_DP_SELECT_WR, (uint)(_params.ApSelectInitVal | 0xF0));
+            _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_DP_SELECT_WR, _params.ApSelectInitVal | 0xF0);
             _params.AlgoSwdDesignStm32F.SWD_Read32(SwdCommand.SWD_AP_IDR_RD, ref StatusValue, false);
             Thread.Sleep(10);
             _params.AlgoSwdDesignStm32F.SWD_Read32(SwdCommand.SWD_DP_RDBUFF_RD, ref StatusValue, false);
@@ -119,7 +119,7 @@ namespace AlgoMSPM0C
             _params.AlgoSwdDesignStm32F.SWD_Read32(SwdCommand.SWD_DP_RDBUFF_RD, ref StatusValue, false);
             Thread.Sleep(10);
 
-            var res = _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_AP_CSW_WR, (UInt32)0x190008);
+            var res = _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_AP_CSW_WR, 0x190008);
             Thread.Sleep(10);
             if (res)
             {
@@ -131,7 +131,7 @@ namespace AlgoMSPM0C
             _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_DP_ABORT_WR, 0x1E);
             Thread.Sleep(10);
             this.setAP(2);
-            if (_params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_DP_SELECT_WR, (UInt32)_params.ApSelectInitVal | 0x0000))
+            if (_params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_DP_SELECT_WR, _params.ApSelectInitVal | 0x0000))
             {
                 Logger.Error(" SWD init error2 in Factory_Reset: Expected 0x{0:X8} ", StatusValue);
                 return true;
@@ -189,7 +189,7 @@ namespace AlgoMSPM0C
 
             // Selects AP 1 (1 << 24 = 0x1000000) directly, without going through setAP, so
             // ApSelectInitVal is left unchanged.
-            _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_DP_SELECT_WR, (uint)0x1000000);
+            _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_DP_SELECT_WR, 0x1000000);
             var DataOut = (UInt32)0x0;
             // Each register is read twice because an AP read returns the previous transfer's data,
             // so only the second read of each pair shows the current value.
@@ -202,8 +202,8 @@ namespace AlgoMSPM0C
             _params.AlgoSwdDesignStm32F.SWD_Read32(SwdCommand.SWD_AP_TAR_RD, ref DataOut, false);
             Logger.Info("{0:X8}", DataOut);
             // Two TAR writes in a row, and the last one written stays in effect.
-            _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_AP_TAR_WR, (uint)0x0011);
-            _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_AP_TAR_WR, (uint)0x0010);
+            _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_AP_TAR_WR, 0x0011);
+            _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_AP_TAR_WR, 0x0010);
             Thread.Sleep(1000);
             _params.AlgoSwdDesignStm32F.SWD_Read32(SwdCommand.SWD_AP_CSW_RD, ref DataOut, false);
             Logger.Info("{0:X8}", DataOut);
@@ -214,8 +214,8 @@ namespace AlgoMSPM0C
             _params.AlgoSwdDesignStm32F.SWD_Read32(SwdCommand.SWD_AP_TAR_RD, ref DataOut, false);
             Logger.Info("{0:X8}", DataOut);
 
-            _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_AP_TAR_WR, (uint)0x0008);
-            _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_AP_TAR_WR, (uint)0x0000);
+            _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_AP_TAR_WR, 0x0008);
+            _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_AP_TAR_WR, 0x0000);
 
             _params.AlgoSwdDesignStm32F.SWD_Read32(SwdCommand.SWD_AP_CSW_RD, ref DataOut, false);
             Logger.Info("{0:X8}", DataOut);
@@ -227,7 +227,7 @@ namespace AlgoMSPM0C
             Logger.Info("{0:X8}", DataOut);
             // Going back to AP 0, bank 0 leaves the DP the way ConnectSwd expects, before the
             // power cycle.
-            _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_DP_SELECT_WR, (uint)0);
+            _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_DP_SELECT_WR, 0);
             Thread.Sleep(1000);
             Ref.PowerDown.Run();
             Thread.Sleep(500);
@@ -258,15 +258,15 @@ namespace AlgoMSPM0C
 
                 return true;
             }
-            _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_DP_SELECT_WR, (uint)0x0000);
+            _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_DP_SELECT_WR, 0x0000);
             // CSW is written once before reading the ID and again afterwards, so the bank switch
             // around the IDR read cannot leave a different access size in place.
-            _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_AP_CSW_WR, (uint)_params.ApCswInitValue | SwdRegisterBits.SWD_AP_CSW_32BIT);
-            _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_DP_SELECT_WR, (uint)_params.ApSelectInitVal | 0x00F0);
+            _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_AP_CSW_WR, _params.ApCswInitValue | SwdRegisterBits.SWD_AP_CSW_32BIT);
+            _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_DP_SELECT_WR, _params.ApSelectInitVal | 0x00F0);
             _params.AlgoSwdDesignStm32F.SWD_Read32(SwdCommand.SWD_AP_IDR_RD, ref StatusValue, false);
             _params.AlgoSwdDesignStm32F.SWD_Read32(SwdCommand.SWD_DP_RDBUFF_RD, ref StatusValue, false);
-            _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_DP_SELECT_WR, (uint)_params.ApSelectInitVal | 0x0000);
-            _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_AP_CSW_WR, (uint)_params.ApCswInitValue | SwdRegisterBits.SWD_AP_CSW_32BIT);
+            _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_DP_SELECT_WR, _params.ApSelectInitVal | 0x0000);
+            _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_AP_CSW_WR, _params.ApCswInitValue | SwdRegisterBits.SWD_AP_CSW_32BIT);
             return false;
         }
         

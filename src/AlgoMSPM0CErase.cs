@@ -46,14 +46,14 @@ namespace AlgoMSPM0C
                 if (uiSectorNum < _params.StartSectorFlash1)
                 {
                     // Sectors are 1 KiB apart: sector 3 goes to 3 * 0x400 = 0xC00.
-                    address = (uint)(uiSectorNum * 0x400);
+                    address = uiSectorNum * 0x400;
                 }
                 else
                 {
                     // Flash1's sectors, from StartSectorFlash1 on, follow at the same 1 KiB pitch.
-                    address = (uint)(uiSectorNum * 0x400);
+                    address = uiSectorNum * 0x400;
                 }
-                _params.AlgoSwdDesignStm32F.SWD_WriteMemSet(Stm32FRegisters.CMDADDR_ADDR, (UInt32)address);
+                _params.AlgoSwdDesignStm32F.SWD_WriteMemSet(Stm32FRegisters.CMDADDR_ADDR, address);
                 // Clearing all three protection registers unlocks the sector for this single
                 // command; they are written again after every command.
                 _params.AlgoSwdDesignStm32F.SWD_WriteMemSet(Stm32FRegisters.CMDWEPROTA_ADDR, 0x00000000);

@@ -72,7 +72,7 @@ namespace AlgoMSPM0C
             }
 
             // read the MCUID of M0 and verify it
-            var mcuidAddr = (UInt32)0xE000ED00;
+            var mcuidAddr = 0xE000ED00;
             // Address 0xE000ED00 is read as a single 32-bit word and must exactly equal McuId,
             // with no masking.
             var StatusValue = (UInt32)0;
