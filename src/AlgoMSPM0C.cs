@@ -42,7 +42,7 @@ namespace AlgoMSPM0C
             this.AlgoMSPM0CData.SetUpMicroBlaze();
             uint swdId = AlgoMSPM0CData.ReadDpID();
             FpgaDesign.Logger.Info("SWD ID from device {0:X8}", swdId);
-            if (swdId != 0x6BA02477)
+            if (swdId != MSPM0CParameters.DP_ID)
             {
                 returnVal = true;
             }
@@ -207,8 +207,8 @@ namespace AlgoMSPM0C
                 NvicBaseAddress = 0xE000E000u,
                 DwtBaseAddress = 0xE0001000,
                 FlashStartAddress = 0x00000000u,
-                McuId = 0x410CC601,
-                McuFlashSize = 0x8,
+                McuId = this.McuId,
+                McuFlashSize = this.McuFlashSize,
                 AlgoSwdDesignStm32F = new SwdDesignMSPM0C.AlgoSwdDesignMSPM0C(FpgaApiMb3V03),
                 ProgDelay = 60,
                 OptionBytesStartAddress = 0x02000000u,
@@ -268,9 +268,7 @@ namespace AlgoMSPM0C
         /// </summary>
         public override bool Validate(ref Collection<DriverValidationError> errors)
         {
-            bool result = false;
-
-            return result;
+            return false;
         }
 
         /// <summary>

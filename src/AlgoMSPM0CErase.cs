@@ -59,7 +59,7 @@ namespace AlgoMSPM0C
                 _params.AlgoSwdDesignStm32F.SWD_WriteMemSet(Stm32FRegisters.CMDWEPROTA_ADDR, 0x00000000);
                 _params.AlgoSwdDesignStm32F.SWD_WriteMemSet(Stm32FRegisters.CMDWEPROTB_ADDR, 0x00000000);
                 _params.AlgoSwdDesignStm32F.SWD_WriteMemSet(Stm32FRegisters.CMDWEPROTC_ADDR, 0x00000000);
-                _params.AlgoSwdDesignStm32F.SWD_WriteMemSet(Stm32FRegisters.CMDEXEC_ADDR, 0x00000001);
+                _params.AlgoSwdDesignStm32F.SWD_WriteMemSet(Stm32FRegisters.CMDEXEC_ADDR, Stm32FRegisterValues.EXECUTE_CMD);
                 Thread.Sleep(1);
                 // Polls up to dwTprg for both DONE and PASS to be set among the status bits; a
                 // failed verify or protection flag, or a timeout, throws.
