@@ -47,10 +47,10 @@ namespace AlgoMSPM0C
         protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         /// <summary>
-        /// Busy-waits, so it holds a CPU core for the whole delay; the argument is compared against
-        /// milliseconds despite the name, and the return is the elapsed milliseconds.
+        /// Busy-waits, so it holds a CPU core for the whole delay; the argument is in milliseconds,
+        /// and the return is the elapsed milliseconds.
         /// </summary>
-        public static double delayUs(double time)
+        public static double delayMs(double time)
         {
             Stopwatch counter = new Stopwatch();
             counter.Start();
@@ -326,17 +326,17 @@ namespace AlgoMSPM0C
 
             var tries = 0;
             // This first read is overwritten inside the loop; only the reads from address 0 count.
-            var anwser = _api.MBReadMemory(0x00000010);
+            var answer = _api.MBReadMemory(0x00000010);
             for (tries = 0; tries < 10; tries++)
             {
-                anwser = _api.MBReadMemory(0x00000000);
-                if (anwser == 0x120055AA)
+                answer = _api.MBReadMemory(0x00000000);
+                if (answer == 0x120055AA)
                 {
                     break;
                 }
             }
 
-            if (anwser != 0x120055AA)
+            if (answer != 0x120055AA)
             {
                 throw new ViperException(AlgoFoundation.ErrorCodes.TTPHardError, " MB - ByteCode did not start up. ");
             }
@@ -344,14 +344,14 @@ namespace AlgoMSPM0C
             _api.MBWriteMemory(0x000F, 0x04);
             for (tries = 0; tries < 10; tries++)
             {
-                anwser = _api.MBReadMemory(0x00000000);
-                if (anwser == 0x6700AA55)
+                answer = _api.MBReadMemory(0x00000000);
+                if (answer == 0x6700AA55)
                 {
                     break;
                 }
             }
 
-            if (anwser != 0x6700AA55)
+            if (answer != 0x6700AA55)
             {
                 throw new ViperException(AlgoFoundation.ErrorCodes.TTPHardError, " MB - ByteCode did not react to first initial handshake. ");
             }
@@ -426,7 +426,7 @@ namespace AlgoMSPM0C
         /// </summary>
         /// <param name="startText">Text that should be added to each log line that is about to be written.</param>
         /// <param name="buffer">Buffer whose content should be included in log.</param>
-        public void WriteBufferToLogFile(String startText, byte[]? buffer)
+        public void WriteBufferToLogFile(String startText, byte[] buffer)
         {
             var logLine = new StringBuilder();
             logLine.Append(startText);
