@@ -136,9 +136,7 @@ namespace AlgoMSPM0C
                 Logger.Error(" SWD init error2 in Factory_Reset: Expected 0x{0:X8} ", StatusValue);
                 return true;
             }
-            // Raw command code written directly, with no SwdCommand name; its value is kept as it
-            // stands.
-            _params.AlgoSwdDesignStm32F.SWD_Write32(0x00D1, 0x020a);
+            _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_AP_TAR_WR, 0x020a);
             Thread.Sleep(1);
             _params.AlgoSwdDesignStm32F.SWD_Write32(SwdCommand.SWD_AP_CSW_WR, 0x0);
             Thread.Sleep(10);
