@@ -43,16 +43,9 @@ namespace AlgoMSPM0C
                 {
                     throw new ViperException(AlgoFoundation.ErrorCodes.KernelRomError, "A FLASH SECTOR CMD error...");
                 }
-                if (uiSectorNum < _params.StartSectorFlash1)
-                {
-                    // Sectors are 1 KiB apart: sector 3 goes to 3 * 0x400 = 0xC00.
-                    address = uiSectorNum * 0x400;
-                }
-                else
-                {
-                    // Flash1's sectors, from StartSectorFlash1 on, follow at the same 1 KiB pitch.
-                    address = uiSectorNum * 0x400;
-                }
+                // Sectors are 1 KiB apart: sector 3 goes to 3 * 0x400 = 0xC00. Flash1's sectors, from
+                // StartSectorFlash1 on, follow at the same pitch.
+                address = uiSectorNum * 0x400;
                 _params.AlgoSwdDesignStm32F.SWD_WriteMemSet(Stm32FRegisters.CMDADDR_ADDR, address);
                 // Clearing all three protection registers unlocks the sector for this single
                 // command; they are written again after every command.
