@@ -21,8 +21,8 @@ namespace AlgoMSPM0C
     public class AlgoMSPM0CData
     {
         public AlgoMSPM0C Ref;
-        private VhdlMB3_V03Api _api = null!;
-        private SwdMSPM0CParameters _params = null!;
+        private VhdlMB3_V03Api _api = null;
+        private SwdMSPM0CParameters _params = null;
         uint dwTprg = 20000;
 
         public AlgoMSPM0CData()
